@@ -272,10 +272,8 @@ namespace Thrift.Configuration
         }
 
         public override string ToString() {
-            // The output starts with ", " right after the opening bracket, for example
-            // "CentralHubConfig(, IsCentralHub: True, ...)".
             StringBuilder __sb = new StringBuilder("CentralHubConfig(");
-            __sb.Append(", IsCentralHub: ");
+            __sb.Append("IsCentralHub: ");
             __sb.Append(IsCentralHub);
             __sb.Append(", CentralHubHandlerType: ");
             __sb.Append(CentralHubHandlerType);

@@ -223,9 +223,8 @@ namespace Thrift.Configuration
         }
 
         public override string ToString() {
-            // As in CentralHubConfig, the text begins "ConnectionConfig(, Address: ...".
             StringBuilder __sb = new StringBuilder("ConnectionConfig(");
-            __sb.Append(", Address: ");
+            __sb.Append("Address: ");
             __sb.Append(Address);
             __sb.Append(", TransportType: ");
             __sb.Append(TransportType);

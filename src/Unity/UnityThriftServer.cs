@@ -1,6 +1,4 @@
 using System;
-using System.Net;
-using System.Net.Sockets;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Reflection;
