@@ -20,10 +20,6 @@ namespace Thrift.Transport
 			Interrupted
 		}
 
-		public TTransportException(string message) : this(ExceptionType.Unknown, message)
-		{
-		}
-
 		public TTransportException(ExceptionType type) : this(type, type.ToString())
 		{
 		}

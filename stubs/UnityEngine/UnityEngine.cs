@@ -101,7 +101,7 @@ namespace UnityEngine
 	{
 		private readonly List<Transform> children = new List<Transform>();
 
-		public Transform parent { get; private set; }
+		private Transform parent;
 
 		public int childCount
 		{
@@ -131,11 +131,8 @@ namespace UnityEngine
 	[AttributeUsage(AttributeTargets.Field, Inherited = true, AllowMultiple = true)]
 	public class HeaderAttribute : PropertyAttribute
 	{
-		public readonly string header;
-
 		public HeaderAttribute(string header)
 		{
-			this.header = header;
 		}
 	}
 
