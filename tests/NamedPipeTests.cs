@@ -1,0 +1,86 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Reflection;
+using System.Threading;
+using Thrift.Configuration;
+using Thrift.Transport;
+using Thrift.Unity;
+using UnityEngine;
+using Xunit;
+
+namespace UnityThrift.Tests
+{
+	public class NamedPipeTests : EngineTest
+	{
+		private static string FreePipe()
+		{
+			return "UnityThriftTest." + Guid.NewGuid().ToString("N");
+		}
+
+		private static ConnectionConfigRequest.Client PipeClient(string address)
+		{
+			return UnityThriftClient.Get<ConnectionConfigRequest.Client>(address, ServerPriority.Normal, ServerType.Threaded, TransportType.NamedPipe, ProtocolType.Binary, 5000, 500);
+		}
+
+		private static ConnectionConfig CallUntilAnswered(ConnectionConfigRequest.Client client)
+		{
+			return CallOnWorker(() =>
+			{
+				ConnectionConfig answer;
+				while (!client.TryGetConnectionConfig("PLAYER", 7, new List<string> { "a" }, null, out answer))
+					Thread.Sleep(20);
+				return answer;
+			});
+		}
+
+		[Fact]
+		public void PipeCallIsAnsweredAndValidated()
+		{
+			string address = FreePipe();
+			UnityThriftServer.Get<EchoHub>(address, ServerPriority.Normal, ServerType.Threaded, TransportType.NamedPipe, ProtocolType.JSON, 5000, 500);
+			var client = UnityThriftClient.Get<ConnectionConfigRequest.Client>(address, ServerPriority.Normal, ServerType.Threaded, TransportType.NamedPipe, ProtocolType.JSON, 5000, 500);
+
+			Assert.Equal("PLAYER@7", CallUntilAnswered(client).Address);
+			Assert.True(UnityThriftClient.Validate<ConnectionConfigRequest.Client>(address));
+			Assert.True(UnityThriftClient.ValidateOnce<ConnectionConfigRequest.Client>(address));
+			Assert.True(UnityThriftClient.ValidateFunction<ConnectionConfigRequest.Client>(address, "TryGetConnectionConfig", false));
+			Assert.False(UnityThriftClient.ValidateFunction<ConnectionConfigRequest.Client>(address, "NoSuchFunction", false));
+		}
+
+		[Fact]
+		public void ValidationWithNobodyListeningIsFalse()
+		{
+			string address = FreePipe();
+			PipeClient(address);
+
+			Assert.False(UnityThriftClient.Validate<ConnectionConfigRequest.Client>(address));
+			Assert.False(UnityThriftClient.ValidateOnce<ConnectionConfigRequest.Client>(address));
+			Assert.False(UnityThriftClient.ValidateFunction<ConnectionConfigRequest.Client>(address, "TryGetConnectionConfig", false));
+		}
+
+		[Fact]
+		public void QuitStopsAServerWaitingToAccept()
+		{
+			string address = FreePipe();
+			UnityThriftServer.Get<EchoHub>(address, ServerPriority.Normal, ServerType.Threaded, TransportType.NamedPipe, ProtocolType.Binary, 5000, 500);
+			var servers = (Dictionary<string, UnityThriftServer>)typeof(UnityThriftServer).GetField("_handlers", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+			var server = servers[address];
+			var probe = new TNamedPipeClientTransport(address);
+			Assert.True(RunFramesUntil(() =>
+			{
+				try { probe.Open(); } catch (TTransportException) { }
+				return probe.IsOpen;
+			}));
+			probe.Close();
+			var serving = (Thread)typeof(UnityThriftServer).GetField("serverThread", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(server);
+
+			var watch = Stopwatch.StartNew();
+			Engine.Quit();
+
+			Assert.True(serving.Join(2000));
+			Assert.True(watch.ElapsedMilliseconds < 3000);
+			Assert.Throws<TTransportException>(() => probe.Open());
+		}
+	}
+}
