@@ -12,41 +12,6 @@ using Xunit;
 
 namespace UnityThrift.Tests
 {
-	/// <summary>
-	/// Hosts the hub's default server in another application domain, which has statics and an
-	/// engine thread of its own, as a hub program would in another process.
-	/// </summary>
-	public class HubHost : MarshalByRefObject
-	{
-		private volatile bool stopping;
-		private Thread engine;
-
-		public void Start(TransportType transport, string address)
-		{
-			var started = new ManualResetEvent(false);
-			engine = new Thread(() =>
-			{
-				var hub = CentralConnectionConfig.config = new CentralHubConfig(true, "Hub.CentralHub, Hub", address, ServerPriority.Normal, ServerType.Threaded, transport, ProtocolType.Binary, 5000, 500);
-				UnityThriftServer.Get<CentralHub>(hub.Address, hub.ServerPriority, hub.ServerType, hub.TransportType, hub.ProtocolType, hub.ServerTimeout, hub.ClientTimeout);
-				started.Set();
-				while (!stopping)
-				{
-					Engine.RunFrame();
-					Thread.Sleep(1);
-				}
-				Engine.Quit();
-			});
-			engine.Start();
-			started.WaitOne();
-		}
-
-		public void Stop()
-		{
-			stopping = true;
-			engine.Join();
-		}
-	}
-
 	public class CentralHubTests : EngineTest
 	{
 		/// <summary>
@@ -65,20 +30,6 @@ namespace UnityThrift.Tests
 				((IDictionary)table.GetValue(null)).Clear();
 		}
 
-		private static bool AnswersUntil(ConnectionConfigRequest.Client client)
-		{
-			return CallOnWorker(() =>
-			{
-				ConnectionConfig answer;
-				for (int i = 0; i < 100; i++)
-				{
-					if (client.TryGetConnectionConfig("PLAYER", 1, new List<string>(), null, out answer))
-						return true;
-					Thread.Sleep(20);
-				}
-				return false;
-			});
-		}
 
 		[Fact]
 		public void HubInThisProcessLetsServerAndClientMeet()
@@ -89,7 +40,7 @@ namespace UnityThrift.Tests
 			var client = UnityThriftClient.Get<ConnectionConfigRequest.Client>();
 
 			Assert.Same(server, UnityThriftServer.Get<EchoHub>(ServerPriority.High));
-			Assert.True(AnswersUntil(client));
+			Assert.True(Answers(client));
 			Assert.Same(Thread.CurrentThread, server.lastThread);
 			Assert.True(UnityThriftClient.Validate<ConnectionConfigRequest.Client>());
 			Assert.True(UnityThriftClient.ValidateOnce<ConnectionConfigRequest.Client>());
@@ -105,16 +56,14 @@ namespace UnityThrift.Tests
 			Assert.False(UnityThriftClient.ValidateCentralHub());
 			Assert.Throws<InvalidOperationException>(() => UnityThriftClient.Get<ConnectionConfigRequest.Client>());
 
-			var domain = AppDomain.CreateDomain("hub", null, AppDomain.CurrentDomain.SetupInformation);
-			var host = (HubHost)domain.CreateInstanceAndUnwrap(typeof(HubHost).Assembly.FullName, typeof(HubHost).FullName);
-			host.Start(TransportType.NamedPipe, hubAddress);
+			var host = HubHost.Start(TransportType.NamedPipe, hubAddress);
 			try
 			{
 				Assert.True(RunFramesUntil(UnityThriftClient.ValidateCentralHub));
 				var server = UnityThriftServer.Get<EchoHub>();
 				var client = UnityThriftClient.Get<ConnectionConfigRequest.Client>();
 
-				Assert.True(AnswersUntil(client));
+				Assert.True(Answers(client));
 				Assert.Same(Thread.CurrentThread, server.lastThread);
 				Assert.True(UnityThriftClient.Validate<ConnectionConfigRequest.Client>());
 				Assert.True(UnityThriftClient.ValidateOnce<ConnectionConfigRequest.Client>());
@@ -143,10 +92,10 @@ namespace UnityThrift.Tests
 				return reached.Count == 1;
 			}));
 
-			Assert.True(AnswersUntil(reached[0]));
+			Assert.True(Answers(reached[0]));
 			Assert.NotNull(client.Handler.lastThread);
 			Assert.Null(server.Handler.lastThread);
-			Assert.True(AnswersUntil(client.Client));
+			Assert.True(Answers(client.Client));
 			Assert.NotNull(server.Handler.lastThread);
 		}
 	}

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Reflection;
 using System.Threading;
 using Thrift.Configuration;
 using Thrift.Transport;
@@ -23,25 +22,16 @@ namespace UnityThrift.Tests
 			return UnityThriftClient.Get<ConnectionConfigRequest.Client>(address, ServerPriority.Normal, ServerType.Threaded, TransportType.NamedPipe, ProtocolType.Binary, 5000, 500);
 		}
 
-		private static ConnectionConfig CallUntilAnswered(ConnectionConfigRequest.Client client)
-		{
-			return CallOnWorker(() =>
-			{
-				ConnectionConfig answer;
-				while (!client.TryGetConnectionConfig("PLAYER", 7, new List<string> { "a" }, null, out answer))
-					Thread.Sleep(20);
-				return answer;
-			});
-		}
 
 		[Fact]
 		public void PipeCallIsAnsweredAndValidated()
 		{
 			string address = FreePipe();
-			UnityThriftServer.Get<EchoHub>(address, ServerPriority.Normal, ServerType.Threaded, TransportType.NamedPipe, ProtocolType.JSON, 5000, 500);
+			var server = UnityThriftServer.Get<EchoHub>(address, ServerPriority.Normal, ServerType.Threaded, TransportType.NamedPipe, ProtocolType.JSON, 5000, 500);
 			var client = UnityThriftClient.Get<ConnectionConfigRequest.Client>(address, ServerPriority.Normal, ServerType.Threaded, TransportType.NamedPipe, ProtocolType.JSON, 5000, 500);
 
-			Assert.Equal("PLAYER@7", CallUntilAnswered(client).Address);
+			Assert.True(Answers(client));
+			Assert.Same(Thread.CurrentThread, server.lastThread);
 			Assert.True(UnityThriftClient.Validate<ConnectionConfigRequest.Client>(address));
 			Assert.True(UnityThriftClient.ValidateOnce<ConnectionConfigRequest.Client>(address));
 			Assert.True(UnityThriftClient.ValidateFunction<ConnectionConfigRequest.Client>(address, "TryGetConnectionConfig", false));
@@ -64,8 +54,6 @@ namespace UnityThrift.Tests
 		{
 			string address = FreePipe();
 			UnityThriftServer.Get<EchoHub>(address, ServerPriority.Normal, ServerType.Threaded, TransportType.NamedPipe, ProtocolType.Binary, 5000, 500);
-			var servers = (Dictionary<string, UnityThriftServer>)typeof(UnityThriftServer).GetField("_handlers", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
-			var server = servers[address];
 			var probe = new TNamedPipeClientTransport(address);
 			Assert.True(RunFramesUntil(() =>
 			{
@@ -73,7 +61,7 @@ namespace UnityThrift.Tests
 				return probe.IsOpen;
 			}));
 			probe.Close();
-			var serving = (Thread)typeof(UnityThriftServer).GetField("serverThread", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(server);
+			var serving = ServingThread(address);
 
 			var watch = Stopwatch.StartNew();
 			Engine.Quit();

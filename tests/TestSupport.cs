@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Threading;
+using Hub;
 using Thrift.Configuration;
 using Thrift.Unity;
 using UnityEngine;
@@ -26,6 +28,53 @@ namespace UnityThrift.Tests
 		{
 			lastThread = Thread.CurrentThread;
 			return isClient ? null : GetConnectionConfig(mainConnectionAddress + "/" + typeName, processId, functionList, extraInfo);
+		}
+	}
+
+	/// <summary>
+	/// Hosts the hub's default server in another application domain, which has statics and an
+	/// engine thread of its own, as a hub program would in another process.
+	/// </summary>
+	public class HubHost : MarshalByRefObject
+	{
+		private volatile bool stopping;
+		private Thread engine;
+
+		/// <summary>
+		/// Starts a hub in a new domain; the domain is not unloaded, which Mono does not survive
+		/// with sockets still open.
+		/// </summary>
+		public static HubHost Start(TransportType transport, string address)
+		{
+			var domain = AppDomain.CreateDomain("hub", null, AppDomain.CurrentDomain.SetupInformation);
+			var host = (HubHost)domain.CreateInstanceAndUnwrap(typeof(HubHost).Assembly.FullName, typeof(HubHost).FullName);
+			host.Run(transport, address);
+			return host;
+		}
+
+		public void Run(TransportType transport, string address)
+		{
+			var started = new ManualResetEvent(false);
+			engine = new Thread(() =>
+			{
+				var hub = CentralConnectionConfig.config = new CentralHubConfig(true, "Hub.CentralHub, Hub", address, ServerPriority.Normal, ServerType.Threaded, transport, ProtocolType.Binary, 5000, 500);
+				UnityThriftServer.Get<CentralHub>(hub.Address, hub.ServerPriority, hub.ServerType, hub.TransportType, hub.ProtocolType, hub.ServerTimeout, hub.ClientTimeout);
+				started.Set();
+				while (!stopping)
+				{
+					Engine.RunFrame();
+					Thread.Sleep(1);
+				}
+				Engine.Quit();
+			});
+			engine.Start();
+			started.WaitOne();
+		}
+
+		public void Stop()
+		{
+			stopping = true;
+			engine.Join();
 		}
 	}
 
@@ -76,6 +125,33 @@ namespace UnityThrift.Tests
 			if (error != null)
 				throw new AggregateException(error);
 			return result;
+		}
+
+		/// <summary>
+		/// True once a call of client is answered, trying for about two seconds.
+		/// </summary>
+		protected static bool Answers(ConnectionConfigRequest.Client client)
+		{
+			return CallOnWorker(() =>
+			{
+				ConnectionConfig answer;
+				for (int i = 0; i < 100; i++)
+				{
+					if (client.TryGetConnectionConfig("PLAYER", 1, new List<string>(), null, out answer))
+						return true;
+					Thread.Sleep(20);
+				}
+				return false;
+			});
+		}
+
+		/// <summary>
+		/// The thread that serves the server at address.
+		/// </summary>
+		protected static Thread ServingThread(string address)
+		{
+			var servers = (Dictionary<string, UnityThriftServer>)typeof(UnityThriftServer).GetField("_handlers", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+			return (Thread)typeof(UnityThriftServer).GetField("serverThread", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(servers[address]);
 		}
 
 		protected static bool RunFramesUntil(Func<bool> done, int timeoutMs = 5000)
