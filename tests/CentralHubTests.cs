@@ -30,7 +30,6 @@ namespace UnityThrift.Tests
 				((IDictionary)table.GetValue(null)).Clear();
 		}
 
-
 		[Fact]
 		public void HubInThisProcessLetsServerAndClientMeet()
 		{

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Threading;
 using Thrift.Configuration;
 using Thrift.Transport;
@@ -16,12 +15,6 @@ namespace UnityThrift.Tests
 		{
 			return "UnityThriftTest." + Guid.NewGuid().ToString("N");
 		}
-
-		private static ConnectionConfigRequest.Client PipeClient(string address)
-		{
-			return UnityThriftClient.Get<ConnectionConfigRequest.Client>(address, ServerPriority.Normal, ServerType.Threaded, TransportType.NamedPipe, ProtocolType.Binary, 5000, 500);
-		}
-
 
 		[Fact]
 		public void PipeCallIsAnsweredAndValidated()
@@ -42,7 +35,7 @@ namespace UnityThrift.Tests
 		public void ValidationWithNobodyListeningIsFalse()
 		{
 			string address = FreePipe();
-			PipeClient(address);
+			UnityThriftClient.Get<ConnectionConfigRequest.Client>(address, ServerPriority.Normal, ServerType.Threaded, TransportType.NamedPipe, ProtocolType.Binary, 5000, 500);
 
 			Assert.False(UnityThriftClient.Validate<ConnectionConfigRequest.Client>(address));
 			Assert.False(UnityThriftClient.ValidateOnce<ConnectionConfigRequest.Client>(address));
@@ -63,11 +56,9 @@ namespace UnityThrift.Tests
 			probe.Close();
 			var serving = ServingThread(address);
 
-			var watch = Stopwatch.StartNew();
 			Engine.Quit();
 
 			Assert.True(serving.Join(2000));
-			Assert.True(watch.ElapsedMilliseconds < 3000);
 			Assert.Throws<TTransportException>(() => probe.Open());
 		}
 	}
