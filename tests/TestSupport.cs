@@ -41,8 +41,7 @@ namespace UnityThrift.Tests
 		private Thread engine;
 
 		/// <summary>
-		/// Starts a hub in a new domain; the domain is not unloaded, which Mono does not survive
-		/// with sockets still open.
+		/// Starts a hub in a new domain of this process; the domain is left loaded.
 		/// </summary>
 		public static HubHost Start(TransportType transport, string address)
 		{
