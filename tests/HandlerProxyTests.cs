@@ -38,6 +38,11 @@ namespace UnityThrift.Tests
 				return stored;
 			}
 
+			public int Fail()
+			{
+				throw new System.InvalidOperationException("refused");
+			}
+
 			public void validate_ping()
 			{
 				pings++;
@@ -86,6 +91,41 @@ namespace UnityThrift.Tests
 			Assert.True(ReturnsWithoutFrames(() => functions = handler.Invoke("validate_function_list", new object[0])));
 			Assert.Equal(new List<string> { "Notice", "GetConnectionConfig" }, functions);
 			Assert.NotSame(Thread.CurrentThread, handler.lastThread);
+		}
+
+		[Fact]
+		public void AFailingCallThrowsAtItsCallerOnce()
+		{
+			var failed = Assert.Throws<System.AggregateException>(() => CallOnWorker(() => handler.Invoke("Fail", new object[0])));
+			Assert.IsType<System.InvalidOperationException>(failed.InnerException);
+			Assert.Equal(handler.stored.ToString(), CallOnWorker(() => handler.Invoke("GetConnectionConfig", new object[0])).ToString());
+		}
+
+		[Fact]
+		public void FirstCallsFromThreadsAtOnceAreAllTaken()
+		{
+			for (int round = 0; round < 50; round++)
+			{
+				var fresh = new NoticeHandler();
+				fresh.SetProxy(new ThriftHandlerProxy(fresh, typeof(NoticeClient), ServerPriority.Highest));
+				var start = new Barrier(4);
+				int failures = 0;
+				var callers = Enumerable.Range(0, 4).Select(i => new Thread(() =>
+				{
+					start.SignalAndWait();
+					try
+					{
+						fresh.Invoke("Notice", new object[] { i });
+					}
+					catch (System.ArgumentException)
+					{
+						Interlocked.Increment(ref failures);
+					}
+				})).ToList();
+				callers.ForEach(caller => caller.Start());
+				Assert.All(callers, caller => Assert.True(caller.Join(2000)));
+				Assert.Equal(0, failures);
+			}
 		}
 
 		[Fact]

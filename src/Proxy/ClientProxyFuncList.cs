@@ -54,6 +54,11 @@ namespace Thrift.Proxy
 
 		public bool Contains(string func_name)
 		{
+			// After deserialization the flag and the names are back, but the lookup set is not.
+			if (null == _funcList && _initialized && null != _serializedFuncList)
+			{
+				_funcList = new HashSet<string>(_serializedFuncList);
+			}
 			if (null != _funcList && _funcList.Contains(func_name))
 			{
 				return true;

@@ -73,6 +73,8 @@ namespace Thrift.Proxy
 		private readonly System.Threading.Thread _unity_main_thread;
 		private readonly System.Type _clientType;
 		private Dictionary<string, bool> _isOneWayCallDict;
+		// Not multithreadLock: a two-way caller holds that while it waits for the main thread.
+		private readonly object oneWayCallDictLock = new object();
 
 		private object multithreadLock = new object();
 		public ThriftHandlerProxy(object instance, System.Type clientType, ServerPriority serverPriority)
@@ -107,24 +109,27 @@ namespace Thrift.Proxy
 		}
 		/// <summary>
 		/// A method is one-way when the client type has a non-public send_ method and no recv_
-		/// method. The answer is cached per name.
+		/// method. The answer is cached per name; transport threads share the cache under its lock.
 		/// </summary>
 		private bool is_one_way_call(string _methodName)
 		{
-			if (null == _isOneWayCallDict)
+			lock (oneWayCallDictLock)
 			{
-				_isOneWayCallDict = new Dictionary<string, bool>();
-			}
+				if (null == _isOneWayCallDict)
+				{
+					_isOneWayCallDict = new Dictionary<string, bool>();
+				}
 
-			if (_isOneWayCallDict.ContainsKey(_methodName))
-			{
-				return _isOneWayCallDict[_methodName];
+				if (_isOneWayCallDict.ContainsKey(_methodName))
+				{
+					return _isOneWayCallDict[_methodName];
+				}
+				System.Reflection.MethodInfo _methA = _clientType.GetMethod("send_" + _methodName, BindingFlags.Instance | BindingFlags.NonPublic);
+				System.Reflection.MethodInfo _methB = _clientType.GetMethod("recv_" + _methodName, BindingFlags.Instance | BindingFlags.NonPublic);
+				bool _rtn = (_methA != null) && (_methB == null);
+				_isOneWayCallDict.Add(_methodName, _rtn);
+				return _rtn;
 			}
-			System.Reflection.MethodInfo _methA = _clientType.GetMethod("send_" + _methodName, BindingFlags.Instance | BindingFlags.NonPublic);
-			System.Reflection.MethodInfo _methB = _clientType.GetMethod("recv_" + _methodName, BindingFlags.Instance | BindingFlags.NonPublic);
-			bool _rtn = (_methA != null) && (_methB == null);
-			_isOneWayCallDict.Add(_methodName, _rtn);
-			return _rtn;
 		}
 
 		private bool is_heart_beat(string _methodName)
@@ -231,6 +236,10 @@ namespace Thrift.Proxy
 							if (_behaviour.stop)
 							{
 								throw new Thrift.Transport.TTransportException(Thrift.Transport.TTransportException.ExceptionType.Interrupted);
+							}
+							else if (null != _behaviour.outputMessage.error)
+							{
+								throw _behaviour.outputMessage.error;
 							}
 							else
 							{

@@ -36,35 +36,39 @@ namespace Thrift.Proxy
 
         public static void Log(string msg)
         {
-            // Reading the field and invoking it are two steps, so a concurrent ClearLoggingFuncs
-            // between them can cause a NullReferenceException.
-            if (LogDelegate != null)
+            // The handler is read once, so a concurrent ClearLoggingFuncs cannot null it between
+            // the check and the call.
+            LoggingFunc log = LogDelegate;
+            if (log != null)
             {
-                LogDelegate (msg);
+                log (msg);
             }
         }
 
         public static void LogWarning(string msg)
         {
-            if (LogWarningDelegate != null)
+            LoggingFunc logWarning = LogWarningDelegate;
+            if (logWarning != null)
             {
-                LogWarningDelegate (msg);
+                logWarning (msg);
             }
         }
 
         public static void LogError(string msg)
         {
-            if (LogErrorDelegate != null)
+            LoggingFunc logError = LogErrorDelegate;
+            if (logError != null)
             {
-                LogErrorDelegate (msg);
+                logError (msg);
             }
         }
 
         public static void LogException(Exception ex)
         {
-            if (LogExceptionDelegate != null)
+            LogExceptionFunc logException = LogExceptionDelegate;
+            if (logException != null)
             {
-                LogExceptionDelegate (ex);
+                logException (ex);
             }
         }
     }

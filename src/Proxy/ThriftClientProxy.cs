@@ -118,7 +118,6 @@ namespace Thrift.Proxy
 				{
 					UnityEngine.Debug.LogException(uncaught);
 				}
-				UnityEngine.Debug.LogException(uncaught);
 				throw uncaught;
 			}
 		}

@@ -42,6 +42,7 @@ namespace Thrift.Proxy
 		public class OutMsg
 		{
 			public System.Object obj;
+			public System.Exception error;
 		}
 		/// <summary>
 		/// Looks up methodName on the handler by reflection and runs it on the calling thread. A
@@ -105,8 +106,16 @@ namespace Thrift.Proxy
 					if (null != inputMessage)
 					{
 						// DirectCall always returns a new OutMsg, even for void methods, so the
-						// waiter's non-null check is met.
-						outputMessage = DirectCall(inputMessage);
+						// waiter's non-null check is met. A failed call hands its exception to the
+						// waiter, which throws it, and is not tried again.
+						try
+						{
+							outputMessage = DirectCall(inputMessage);
+						}
+						catch (System.Exception e)
+						{
+							outputMessage = new OutMsg() { error = e };
+						}
 						inputMessage = null;
 
 						Monitor.Pulse(messageLock);
