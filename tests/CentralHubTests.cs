@@ -74,6 +74,7 @@ namespace UnityThrift.Tests
 				Engine.Quit();
 				host.Stop();
 			}
+			Assert.Null(UnityThriftMulticast.GetClient<ConnectionConfigRequest.Client, EchoHub>());
 		}
 
 		[Fact]

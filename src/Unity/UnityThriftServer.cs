@@ -76,8 +76,9 @@ namespace Thrift.Unity
                     myContext = additionalEventHandler.createContext(input, output);
 
                 var ctx = new ServerTimer(Stopwatch.GetTimestamp(), myContext);
-                // Added from server threads, and the list is not locked.
-                timerList.Add(ctx);
+                // Added and removed from server threads, so under the list's lock.
+                lock (timerList)
+                    timerList.Add(ctx);
                 return ctx;
             }
 
@@ -86,7 +87,8 @@ namespace Thrift.Unity
                 ServerTimer ctx = (ServerTimer)serverContext;
                 if (additionalEventHandler != null)
                     additionalEventHandler.deleteContext(ctx.additionalContext, input, output);
-                timerList.Remove(ctx);
+                lock (timerList)
+                    timerList.Remove(ctx);
             }
 
             public void routineContext(object serverContext)

@@ -141,10 +141,13 @@ namespace Thrift.Unity.Multicast
             UnityThriftLogging.Log("Create Multicast Client: Client[" + typeof(C) + "], Handler[" + typeof(H) + "]");
             //Get ConnectionConfig for this client
             var config = GetMulticastConfig(UnityThriftBase.GetAddress(typeof(C)), typeof(H), false);
+            //Without settings from the hub no multicast client can be made
+            if (config == null)
+            {
+                return null;
+            }
             //Initialize the multicast client side Server
             {
-                // config is used without a null check, so a failed hub request surfaces here as a
-                // NullReferenceException.
                 multicastClient.Handler = UnityThriftServer.Get(
                     typeof(H),
                     config.Address,
