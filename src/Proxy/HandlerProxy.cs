@@ -95,7 +95,7 @@ namespace Thrift.Proxy
 				}
 				_behaviour = proxy.AddComponent<UnityHandlerProxyBehaviour>();
 				_instance = instance as HandlerProxy;
-				_behaviour.Initiailize(_instance, serverPriority);
+				_behaviour.Initialize(_instance, serverPriority);
 			}
 		}
 
@@ -124,9 +124,9 @@ namespace Thrift.Proxy
 				{
 					return _isOneWayCallDict[_methodName];
 				}
-				System.Reflection.MethodInfo _methA = _clientType.GetMethod("send_" + _methodName, BindingFlags.Instance | BindingFlags.NonPublic);
-				System.Reflection.MethodInfo _methB = _clientType.GetMethod("recv_" + _methodName, BindingFlags.Instance | BindingFlags.NonPublic);
-				bool _rtn = (_methA != null) && (_methB == null);
+				System.Reflection.MethodInfo _sendMethod = _clientType.GetMethod("send_" + _methodName, BindingFlags.Instance | BindingFlags.NonPublic);
+				System.Reflection.MethodInfo _recvMethod = _clientType.GetMethod("recv_" + _methodName, BindingFlags.Instance | BindingFlags.NonPublic);
+				bool _rtn = (_sendMethod != null) && (_recvMethod == null);
 				_isOneWayCallDict.Add(_methodName, _rtn);
 				return _rtn;
 			}

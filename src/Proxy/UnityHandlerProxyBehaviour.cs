@@ -32,7 +32,7 @@ namespace Thrift.Proxy
 		/// <summary>
 		/// Serve is registered at the given priority and does nothing until initialized is set.
 		/// </summary>
-		public void Initiailize(HandlerProxy instance, ServerPriority _priority = ServerPriority.Normal)
+		public void Initialize(HandlerProxy instance, ServerPriority _priority = ServerPriority.Normal)
 		{
 			_instance = instance;
 			priority = _priority;
@@ -126,12 +126,12 @@ namespace Thrift.Proxy
 				{
 					if (null != onewayMessages)
 					{
-						foreach (System.Collections.Generic.Queue<CallMsg> shit in onewayMessages.Values)
+						foreach (System.Collections.Generic.Queue<CallMsg> queue in onewayMessages.Values)
 						{
-							while (shit.Count > 0)
+							while (queue.Count > 0)
 							{
-								CallMsg ouch = shit.Dequeue();
-								DirectCall(ouch);
+								CallMsg message = queue.Dequeue();
+								DirectCall(message);
 							}
 						}
 						// The queues are already empty; clearing drops the keys so the next

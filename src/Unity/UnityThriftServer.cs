@@ -38,7 +38,7 @@ namespace Thrift.Unity
         {
             public long lastHeartBeatTime;
             public object additionalContext;
-            public ServerTimer(long _l, object additional = null) { lastHeartBeatTime = _l; additionalContext = additional; }
+            public ServerTimer(long _lastHeartBeatTime, object additional = null) { lastHeartBeatTime = _lastHeartBeatTime; additionalContext = additional; }
         }
         [ReadOnly]
         [SerializeField]
