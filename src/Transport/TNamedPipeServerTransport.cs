@@ -126,9 +126,7 @@ namespace Thrift.Transport
 					{
 						throw new TTransportException(TTransportException.ExceptionType.TimedOut, "Cannot Accept Pipe Server!");
 					}
-					var server = new ServerTransport(pipe);
-
-					return server;
+					return new ServerTransport(pipe);
 				}
 				// Returns null once the server handle is Zero, either because it was never created
 				// or because it was closed.

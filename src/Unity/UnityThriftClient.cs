@@ -375,9 +375,8 @@ namespace Thrift.Unity
 		{
 			try
 			{
-				var c = GetDefaultClient();
 				// Any exception from building or validating counts as an unreachable hub.
-				return (c != null);
+				return GetDefaultClient() != null;
 			}
 			catch
 			{
@@ -550,12 +549,11 @@ namespace Thrift.Unity
 				_clientBehaviours.Remove(address);
 				// Replaced with null rather than just removed, so later Get or Validate calls see
 				// a quitting client and do not build a new one.
-				_clientBehaviours.Add(address, (UnityThriftClient)null);
+				_clientBehaviours.Add(address, null);
 			}
 			else
 			{
-				Type t = clientType.Type;
-				UnityThriftLogging.LogError("Client Type "+t.Name+" does not initialized correctly!");
+				UnityThriftLogging.LogError("Client Type "+clientType.Type.Name+" does not initialized correctly!");
 			}
 
 			UnityThriftLogging.Log("Closing client connection " + address);

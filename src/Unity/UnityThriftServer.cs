@@ -419,15 +419,13 @@ namespace Thrift.Unity
 
         private void OnApplicationQuit()
         {
-			Type t = handlerType.Type;
-            
             if (_handlers != null && _handlers.ContainsKey(address))
             {
                 _handlers.Remove(address);
             }
 			else
 			{
-				UnityThriftLogging.LogError("Server Type "+t.Name+" does not initialized correctly!");
+				UnityThriftLogging.LogError("Server Type "+handlerType.Type.Name+" does not initialized correctly!");
 			}
 
             UnityThriftLogging.Log("Closing server connection " + address);

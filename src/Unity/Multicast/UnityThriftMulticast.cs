@@ -35,8 +35,10 @@ namespace Thrift.Unity.Multicast
                     var method = ReflectionCache.GetMethodByName(ReflectionCache.GetTypeFromInstance(server), "GetMulticastConnectionConfig",
                         BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public);
                     // The argument array must match the reflected method's parameters in order and
-                    // count; the trailing null fills the last parameter.
-                    var result = method.Invoke(server, new object[]
+                    // count; the trailing null fills the last parameter. If the invoked method
+                    // returns something other than a ConnectionConfig, the "as" cast yields null
+                    // rather than throwing.
+                    return method.Invoke(server, new object[]
                     {
                         mainConnectionAddress,
                         typeName,
@@ -45,9 +47,6 @@ namespace Thrift.Unity.Multicast
                         UnityThriftBase.GetFuncList(t),
                         null
                     }) as ConnectionConfig;
-                    // If the invoked method returns something other than a ConnectionConfig, the
-                    // "as" cast yields null rather than throwing.
-                    return result;
                 }
                 else
                 {
